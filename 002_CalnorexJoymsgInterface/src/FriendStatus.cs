@@ -3,9 +3,9 @@ namespace Calnorex.Joymsg.Interface {
 	/// Backed by a byte with gaps of ten; casting any other byte yields an unnamed value.
 	/// </summary>
 	public enum FriendStatus: byte {
-		ONLINE = 10,
+		FREE = 10,
 		OFFLINE = 20,
-		AWAY = 30,
-		HIDDEN = 40
+		DISTURB = 30,
+		LEAVE = 40
 	}
 }
