@@ -59,21 +59,21 @@ namespace Calnorex.Joymsg.DotmsnDataSource
                 case XihSolutions.DotMSN.PresenceStatus.Lunch:      //外出就餐
                 case XihSolutions.DotMSN.PresenceStatus.Idle:       //闲置
                     OnFriendStatusChanged(
-                        new FriendStatusChangedEventArgs(Conversation, FriendStatus.DISTURB));
+                        new FriendStatusChangedEventArgs(Conversation.Switchboard, FriendStatus.DISTURB));
                     break;
                 case XihSolutions.DotMSN.PresenceStatus.Online:     //在线
                 case XihSolutions.DotMSN.PresenceStatus.Busy:       //忙碌
                 case XihSolutions.DotMSN.PresenceStatus.Phone:      //接听电话
                     OnFriendStatusChanged(
-                        new FriendStatusChangedEventArgs(Conversation, FriendStatus.FREE));
+                        new FriendStatusChangedEventArgs(Conversation.Switchboard, FriendStatus.FREE));
                     break;
                 case XihSolutions.DotMSN.PresenceStatus.Hidden:     //隐藏
                     OnFriendStatusChanged(
-                        new FriendStatusChangedEventArgs(Conversation, FriendStatus.OFFLINE));
+                        new FriendStatusChangedEventArgs(Conversation.Switchboard, FriendStatus.OFFLINE));
                     break;
                 case XihSolutions.DotMSN.PresenceStatus.Offline:    //离线
                     OnFriendStatusChanged(
-                        new FriendStatusChangedEventArgs(Conversation, FriendStatus.LEAVE));
+                        new FriendStatusChangedEventArgs(Conversation.Switchboard, FriendStatus.LEAVE));
                     break;
             }
         }
