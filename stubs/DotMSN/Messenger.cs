@@ -160,7 +160,7 @@ namespace XihSolutions.DotMSN
             string[] words = line.Split(' ', 4);
             if (words[0] == "USR" && words.Length > 2 && words[2] == "OK")
                 SignedIn?.Invoke(this, EventArgs.Empty);
-            else if (words[0] == "QNG" && int.TryParse(words[1], out int seconds))
+            else if (words[0] == "QNG" && words.Length > 1 && int.TryParse(words[1], out int seconds))
                 PingAnswer?.Invoke(this, new PingAnswerEventArgs(seconds));
             else if (words[0] == "NLN" && words.Length == 4 && Enum.TryParse(words[1], out PresenceStatus status))
             {
