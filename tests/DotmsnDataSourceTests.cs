@@ -166,6 +166,22 @@ namespace Calnorex.Joymsg.DotmsnDataSource.Tests
         }
 
         [Fact]
+        public void StopsRetryingWhenStoppedDuringAnOutage()
+        {
+            Connect();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            client.Close();
+            Thread.Sleep(1000);
+            source.Stop();
+            var back = new TcpListener(IPAddress.Loopback, port);
+            back.Start();
+            Thread.Sleep(4000);
+            Assert.False(back.Pending());
+            back.Stop();
+        }
+
+        [Fact]
         public void RefusesARequesterThatIsNotASwitchboard()
         {
             Assert.Throws<InvalidCastException>(() => source.SendMessage(new object(), "hi"));

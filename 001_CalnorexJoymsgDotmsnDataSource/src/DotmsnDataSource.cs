@@ -154,20 +154,23 @@ namespace Calnorex.Joymsg.DotmsnDataSource
 
         private void ReConnect()
         {
-            try
+            // Retries every 3 seconds, in a loop so that a long outage does not grow the stack,
+            // until it connects or Stop clears doReconnect.
+            while (doReconnect)
             {
-                log.Info("断开链接中");
-                this.messenger.Disconnect();
-                log.Info("重新连接中");
-                this.messenger.Connect();
-            }
-            catch (Exception e)
-            {
-                log.Warn("链接错误,重试",e);
-                System.Threading.Thread.Sleep(3000);
-                // Retries every 3 seconds with no limit. Each failure nests one more call, so a
-                // long outage keeps growing the stack.
-                this.ReConnect();
+                try
+                {
+                    log.Info("断开链接中");
+                    this.messenger.Disconnect();
+                    log.Info("重新连接中");
+                    this.messenger.Connect();
+                    return;
+                }
+                catch (Exception e)
+                {
+                    log.Warn("链接错误,重试",e);
+                    System.Threading.Thread.Sleep(3000);
+                }
             }
         }
 
