@@ -43,11 +43,11 @@ namespace Calnorex.Joymsg.DotmsnDataSource
         {
             //每次状态改变的时候都创建一个新的通知对象
 
-            Conversation Conversation = messenger.CreateConversation();
+            Conversation conversation = messenger.CreateConversation();
             // A new conversation and invite are made on every status change, including a change to
             // Offline. That conversation's switchboard is what the host later passes back to
             // SendMessage.
-            Conversation.Switchboard.Invite(e.Contact.Mail);
+            conversation.Switchboard.Invite(e.Contact.Mail);
 
             // Maps presence onto the host's states: Online, Busy and Phone count as FREE, and the
             // away-type states count as DISTURB. Hidden maps to OFFLINE and Offline maps to LEAVE.
@@ -59,21 +59,21 @@ namespace Calnorex.Joymsg.DotmsnDataSource
                 case XihSolutions.DotMSN.PresenceStatus.Lunch:      //外出就餐
                 case XihSolutions.DotMSN.PresenceStatus.Idle:       //闲置
                     OnFriendStatusChanged(
-                        new FriendStatusChangedEventArgs(Conversation.Switchboard, FriendStatus.DISTURB));
+                        new FriendStatusChangedEventArgs(conversation.Switchboard, FriendStatus.DISTURB));
                     break;
                 case XihSolutions.DotMSN.PresenceStatus.Online:     //在线
                 case XihSolutions.DotMSN.PresenceStatus.Busy:       //忙碌
                 case XihSolutions.DotMSN.PresenceStatus.Phone:      //接听电话
                     OnFriendStatusChanged(
-                        new FriendStatusChangedEventArgs(Conversation.Switchboard, FriendStatus.FREE));
+                        new FriendStatusChangedEventArgs(conversation.Switchboard, FriendStatus.FREE));
                     break;
                 case XihSolutions.DotMSN.PresenceStatus.Hidden:     //隐藏
                     OnFriendStatusChanged(
-                        new FriendStatusChangedEventArgs(Conversation.Switchboard, FriendStatus.OFFLINE));
+                        new FriendStatusChangedEventArgs(conversation.Switchboard, FriendStatus.OFFLINE));
                     break;
                 case XihSolutions.DotMSN.PresenceStatus.Offline:    //离线
                     OnFriendStatusChanged(
-                        new FriendStatusChangedEventArgs(Conversation.Switchboard, FriendStatus.LEAVE));
+                        new FriendStatusChangedEventArgs(conversation.Switchboard, FriendStatus.LEAVE));
                     break;
             }
         }
