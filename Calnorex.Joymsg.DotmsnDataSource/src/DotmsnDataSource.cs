@@ -204,9 +204,7 @@ namespace Calnorex.Joymsg.DotmsnDataSource
         {
             // The requester must be the switchboard that raised MessageReceived, passed as the
             // event's sender. Any other type throws InvalidCastException.
-            SBMessageHandler handler = (SBMessageHandler)requester;
-
-            SendMessage(handler, message);
+            SendMessage((SBMessageHandler)requester, message);
         }
 
         public void Work()
